@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MyDriverInstaller.App;
+
+public partial class App : Application
+{
+}
