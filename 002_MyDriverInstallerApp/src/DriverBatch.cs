@@ -23,6 +23,7 @@ sealed record Package(string Name, string Id, string Version, string Source)
     string DisplayVersion => Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase) ? "—" : Version;
 }
 sealed record PackagePreset(string Name, Package[] Packages);
+sealed record UtilityLink(string Name, Uri Url, string Hardware);
 static class UtilityCatalog
 {
     /// <summary>

@@ -105,7 +105,7 @@ public partial class MainWindow
             foreach (DeviceRow row in rows) row.Marked = marked.Contains(row.Device.InstanceId);
             UpdateExportLabel();
             // Counts only MissingDriver, while problems below uses HasIssue, which also includes
-            // Disabled and Error devices.
+            // Disabled and Problem devices.
             int unreserved = result.Devices.Count(device => device.Health == DeviceHealth.MissingDriver);
             int problems = rows.Count(row => row.HasIssue);
             Summary.Visibility = Visibility.Collapsed;
@@ -439,10 +439,10 @@ public partial class MainWindow
     /// </summary>
     private static string HealthLabel(DeviceHealth health) => health switch
     {
-        DeviceHealth.Ok => "Sem problema reportado",
+        DeviceHealth.NoProblemReported => "Sem problema reportado",
         DeviceHealth.MissingDriver => "Sem driver",
         DeviceHealth.Disabled => "Desativado",
-        DeviceHealth.Error => "Com problema",
+        DeviceHealth.Problem => "Com problema",
         _ => "Estado indisponível"
     };
 
@@ -457,7 +457,7 @@ public partial class MainWindow
         /// Drives the Com problemas count and filter as well as the highlighted state text in the
         /// list.
         /// </summary>
-        public bool HasIssue => Device.Health is DeviceHealth.MissingDriver or DeviceHealth.Disabled or DeviceHealth.Error;
+        public bool HasIssue => Device.Health is DeviceHealth.MissingDriver or DeviceHealth.Disabled or DeviceHealth.Problem;
 
         /// <summary>
         /// Case-insensitive substring search over name, category, instance ID, manufacturer and
