@@ -2,7 +2,8 @@
  * Matches the inventory snapshot's computer maker, baseboard makers and video devices against
  * three static catalogs of vendor utilities, and returns one link per distinct URL with the
  * matched hardware labels merged. Package and PackagePreset describe installable software, shown
- * with an icon and a one-line metadata summary. Find calls Match for each source, builds links
+ * with an icon and a one-line metadata summary; PackageCatalog holds the winget presets that the
+ * Programas window installs. Find calls Match for each source, builds links
  * through Link, and groups by URL only at the end, so duplicates from different sources collapse.
  */
 using System.Linq;
@@ -24,6 +25,27 @@ sealed record Package(string Name, string Id, string Version, string Source)
 }
 sealed record PackagePreset(string Name, Package[] Packages);
 sealed record UtilityLink(string Name, Uri Url, string Hardware);
+static class PackageCatalog
+{
+    /// <summary>
+    /// Windows Package Manager ids from the winget source; a Version of "Unknown" is not pinned.
+    /// </summary>
+    internal static readonly PackagePreset[] Presets =
+    [
+        new("Essenciais",
+        [
+            new("Mozilla Firefox", "Mozilla.Firefox", "Unknown", "winget"),
+            new("7-Zip", "7zip.7zip", "Unknown", "winget"),
+            new("VLC media player", "VideoLAN.VLC", "Unknown", "winget")
+        ]),
+        new("Runtimes",
+        [
+            new("Microsoft Visual C++ 2015-2022 Redistributable (x64)", "Microsoft.VCRedist.2015+.x64", "Unknown", "winget"),
+            new("Microsoft .NET Windows Desktop Runtime 10", "Microsoft.DotNet.DesktopRuntime.10", "Unknown", "winget"),
+            new("DirectX End-User Runtime", "Microsoft.DirectX", "Unknown", "winget")
+        ])
+    ];
+}
 static class UtilityCatalog
 {
     /// <summary>
