@@ -21,7 +21,11 @@ sealed record Package(string Name, string Id, string Version, string Source)
     /// <summary>
     /// A version of "Unknown", in any letter case, is shown as a dash in Metadata.
     /// </summary>
-    string DisplayVersion => Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase) ? "—" : Version;
+    string DisplayVersion => Pinned ? Version : "—";
+    /// <summary>
+    /// A version of "Unknown", in any letter case, is not pinned: winget takes the newest one.
+    /// </summary>
+    internal bool Pinned => !Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase);
 }
 sealed record PackagePreset(string Name, Package[] Packages);
 sealed record UtilityLink(string Name, Uri Url, string Hardware);

@@ -41,8 +41,7 @@ public partial class ProgramsWindow
                 var start = new ProcessStartInfo("winget") { UseShellExecute = false, CreateNoWindow = true };
                 foreach (string argument in new[] { "install", "--id", package.Id, "--exact", "--source", package.Source, "--accept-package-agreements", "--accept-source-agreements" })
                     start.ArgumentList.Add(argument);
-                // "Unknown" is not pinned: winget takes the newest version.
-                if (!package.Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase))
+                if (package.Pinned)
                 {
                     start.ArgumentList.Add("--version");
                     start.ArgumentList.Add(package.Version);
