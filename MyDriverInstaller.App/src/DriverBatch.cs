@@ -98,8 +98,8 @@ static class UtilityCatalog
         // boards are still checked.
         if (type != 2)
             foreach (var board in computer.Baseboards)
-                if (Match(BoardApps, board.Manufacturer) is { } app2)
-                    apps.Add(Link(app2, $"Placa-mãe · {Identity(board.Manufacturer, board.Model)}"));
+                if (Match(BoardApps, board.Manufacturer) is { } boardApp)
+                    apps.Add(Link(boardApp, $"Placa-mãe · {Identity(board.Manufacturer, board.Model)}"));
 
         // The prefix includes the trailing "&". For example, an ID starting with PCI\VEN_10DE&
         // selects NVIDIA App.

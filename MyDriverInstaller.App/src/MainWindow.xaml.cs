@@ -106,12 +106,12 @@ public partial class MainWindow
             UpdateExportLabel();
             // Counts only MissingDriver, while problems below uses HasIssue, which also includes
             // Disabled and Problem devices.
-            int unreserved = result.Devices.Count(device => device.Health == DeviceHealth.MissingDriver);
+            int missing = result.Devices.Count(device => device.Health == DeviceHealth.MissingDriver);
             int problems = rows.Count(row => row.HasIssue);
             Summary.Visibility = Visibility.Collapsed;
             ScanHighlights.Visibility = Visibility.Visible;
             AllDevices.Content = $"Todos ({rows.Length})";
-            MissingDrivers.Content = $"Sem driver ({unreserved})";
+            MissingDrivers.Content = $"Sem driver ({missing})";
             ProblemDevices.Content = $"Com problemas ({problems})";
             // Blank parts are dropped: with blank manufacturer and model the line starts at the
             // Windows build, and with only a model it shows just that model; the build part is
