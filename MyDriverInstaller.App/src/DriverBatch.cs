@@ -93,10 +93,9 @@ static class UtilityCatalog
         if (Match(ComputerApps, computer.Manufacturer) is { } app)
             apps.Add(Link(app, $"Computador · {Identity(computer.Manufacturer, computer.Model)}"));
 
-        ushort? type = computer.PcSystemType;
         // When PcSystemType equals 2, no baseboard is checked; a null type is not equal to 2, so
         // boards are still checked.
-        if (type != 2)
+        if (computer.PcSystemType != 2)
             foreach (var board in computer.Baseboards)
                 if (Match(BoardApps, board.Manufacturer) is { } boardApp)
                     apps.Add(Link(boardApp, $"Placa-mãe · {Identity(board.Manufacturer, board.Model)}"));
